@@ -66,6 +66,7 @@ namespace NorvaVio
                 Environment.Exit(0);
             }
 
+            NotifyIcon = WindowManagement.CreateOrOpen(typeof(NotifyIcon)) as NotifyIcon;
             MainWindow = WindowManagement.CreateOrOpen(typeof(MainWnd));
             // In verify mode the main window is still created but never shown.
             if (!DataManagement.VerifyMode)

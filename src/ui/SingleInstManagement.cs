@@ -133,7 +133,7 @@ namespace dalnenix.lc.ui
         }
         protected override bool OnUnhandledException(Microsoft.VisualBasic.ApplicationServices.UnhandledExceptionEventArgs args)
         {
-            utils.LogManagement.Fatal("OnUnhandledException v{0}; ExitApplication:{1}; Exception:{2}", dalnenix.lc.ui.NorvaVio.App.Version, args.ExitApplication, utils.Utilities.ToFullString(args.Exception));
+            utils.LogManagement.Fatal("OnUnhandledException v{0}; ExitApplication:{1}; Exception:{2}", NorvaVio.App.Version, args.ExitApplication, utils.Utilities.ToFullString(args.Exception));
 			return base.OnUnhandledException(args);
         }
     	#endregion

@@ -85,6 +85,8 @@ namespace dalnenix.lc.ui
 
         private void ButtonHelp_Click(object sender, RoutedEventArgs e)
         {
+            HelpViewer helpViewer = WindowManagement.CreateOrOpen(typeof(HelpViewer), true) as HelpViewer;
+            helpViewer.Navigate();
             CloseMenu();
         }
 
@@ -119,6 +121,7 @@ namespace dalnenix.lc.ui
 
         private void PopupAboutWnd(object param)
         {
+            WindowManagement.CreateOrOpen(typeof(About), true);
         }
 
         private void CloseMenu()

@@ -168,11 +168,11 @@ namespace dalnenix.lc.ui
             this.buttonRetry.Visibility = (DataManagement.ActivationResult == LCResult.LCERR_NO_INTERNET) ? Visibility.Visible : Visibility.Hidden;
             this.buttonCancel.Visibility = (DataManagement.ActivationResult == LCResult.LCERR_NO_INTERNET) ? Visibility.Visible : Visibility.Hidden;
 
-            // Both panels share one grid cell. NotActive shows the key entry, and every other
+            // Both panels share one grid cell. None shows the key entry, and every other
             // status shows the result panel.
-            this.gridReactivateResult.Visibility = (DataManagement.ActivateStatus == DataManagement.eActivateStatus.NotActive) ? Visibility.Hidden : Visibility.Visible;
+            this.gridReactivateResult.Visibility = (DataManagement.ActivateStatus == DataManagement.eActivateStatus.None) ? Visibility.Hidden : Visibility.Visible;
 
-            this.gridReactivateLic.Visibility = (DataManagement.ActivateStatus == DataManagement.eActivateStatus.NotActive) ? Visibility.Visible : Visibility.Collapsed;
+            this.gridReactivateLic.Visibility = (DataManagement.ActivateStatus == DataManagement.eActivateStatus.None) ? Visibility.Visible : Visibility.Collapsed;
         }
     }
 }
