@@ -80,6 +80,7 @@ namespace dalnenix.lc.ui
 
         private void ButtonLoginServer_Click(object sender, RoutedEventArgs e)
         {
+            this.Dispatcher.BeginInvoke(System.Windows.Threading.DispatcherPriority.Normal, new EventReceived(LoginServerasStudent), null);
             CloseMenu();
         }
 

@@ -918,6 +918,11 @@ namespace dalnenix.lc.utils
                             break;
                         }
                 }
+                // A licence about to expire queues the tray's notice, once.
+                if (DataManagement.LicenseStatus == eLicenseStatus.AboutToExpired)
+                {
+                    DataManagement.Inst.balloonPolicy.EnableBalloon(BalloonManager.BalloonReason.BR_DEVICE_STATUS, false);
+                }
             }
             catch (DllNotFoundException ex)
             {

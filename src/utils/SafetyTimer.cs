@@ -93,8 +93,9 @@ namespace dalnenix.lc.utils
                 {
                     window = owner as Window;
                     // Subscribed after the duplicate check, so a window gets one handler per
-                    // timer.
-                    window.Closed += new EventHandler(OwnerWindow_Closed);
+                    // timer. Timers are started from worker threads too, so the window's own thread
+                    // subscribes.
+                    window.Dispatcher.BeginInvoke(new Action(() => window.Closed += new EventHandler(OwnerWindow_Closed)));
                 }
 
                 // Callbacks run on thread-pool threads. A callback that touches WPF objects must

@@ -187,6 +187,17 @@ namespace NorvaVio.Tests
         }
 
         [Fact]
+        public void LicenceAboutToExpire_QueuesTrayNoticeOnce()
+        {
+            DataManagement.LicenseStatus = DataManagement.eLicenseStatus.AboutToExpired;
+            Run(() => DataManagement.License_Deactivation(Key));
+            Assert.Equal(BalloonManager.BalloonReason.BR_DEVICE_STATUS, DataManagement.NextBalloon);
+
+            Run(() => DataManagement.License_Deactivation(Key));
+            Assert.Equal(BalloonManager.BalloonReason.BR_NONE, DataManagement.NextBalloon);
+        }
+
+        [Fact]
         public void ActionAskedWhileOneRuns_IsDroppedWithoutEvent()
         {
             int events = 0;
