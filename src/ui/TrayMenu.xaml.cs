@@ -29,9 +29,9 @@ namespace dalnenix.lc.ui
         }
 
         /// <summary>
-        /// Sizes each button to the desired width of its own text before the base layout runs. Each
-        /// TextBlock is invalidated first so that labels changed by SwitchLanguage are measured
-        /// again.
+        /// Sizes every button to the desired width of the widest text before the base layout runs,
+        /// so the common width holds through each measure pass. Each TextBlock is invalidated
+        /// first so that labels changed by SwitchLanguage are measured again.
         /// </summary>
         protected override Size MeasureOverride(Size availableSize)
         {
@@ -44,18 +44,22 @@ namespace dalnenix.lc.ui
             (buttonAbout.Content as TextBlock).InvalidateMeasure();
             (buttonAbout.Content as TextBlock).Measure(availableSize);
 
-            buttonOpenMain.Width = (buttonOpenMain.Content as TextBlock).DesiredSize.Width;
-            buttonLoginServer.Width = (buttonLoginServer.Content as TextBlock).DesiredSize.Width;
-            buttonHelp.Width = (buttonHelp.Content as TextBlock).DesiredSize.Width;
-            buttonAbout.Width = (buttonAbout.Content as TextBlock).DesiredSize.Width;
+            double width = (buttonOpenMain.Content as TextBlock).DesiredSize.Width;
+            width = Math.Max(width, (buttonLoginServer.Content as TextBlock).DesiredSize.Width);
+            width = Math.Max(width, (buttonHelp.Content as TextBlock).DesiredSize.Width);
+            width = Math.Max(width, (buttonAbout.Content as TextBlock).DesiredSize.Width);
+
+            buttonOpenMain.Width = width;
+            buttonLoginServer.Width = width;
+            buttonHelp.Width = width;
+            buttonAbout.Width = width;
 
             return base.MeasureOverride(availableSize);
         }
 
         /// <summary>
-        /// Runs after the first layout, so ActualWidth holds the per-text widths set in
-        /// MeasureOverride. The widest one is applied to all four, e.g. 80, 120, 95 and 60 give 120
-        /// for every button.
+        /// Runs after the first layout, so ActualWidth holds the widths set in MeasureOverride. The
+        /// widest one is applied to all four, e.g. 80, 120, 95 and 60 give 120 for every button.
         /// </summary>
         private void TrayMenu_Loaded(object sender, RoutedEventArgs e)
         {

@@ -17,16 +17,18 @@ namespace dalnenix.lc.utils
         {
             try
             {
-                RegistryKey SoftwareKey = Registry.CurrentUser.OpenSubKey("Software", true);
-                RegistryKey IntelKey = SoftwareKey.CreateSubKey("Intel");
-                RegistryKey IESKey = IntelKey.CreateSubKey("IES");
-                // Uses the code's absolute value, so codes -5 and 5 both map to "NotShowWarning5"
-                // and share one flag.
-                string valueName = "NotShowWarning" + Math.Abs(Convert.ToDecimal(errorCode)).ToString();
+                using (RegistryKey SoftwareKey = Registry.CurrentUser.OpenSubKey("Software", true))
+                using (RegistryKey IntelKey = SoftwareKey.CreateSubKey("Intel"))
+                using (RegistryKey IESKey = IntelKey.CreateSubKey("IES"))
+                {
+                    // Uses the code's absolute value, so codes -5 and 5 both map to
+                    // "NotShowWarning5" and share one flag.
+                    string valueName = "NotShowWarning" + Math.Abs(Convert.ToDecimal(errorCode)).ToString();
 
-                // A bool is stored as the string "True" or "False", which Convert.ToBoolean parses
-                // back on read.
-                IESKey.SetValue(valueName, showwarning_config);
+                    // A bool is stored as the string "True" or "False", which Convert.ToBoolean
+                    // parses back on read.
+                    IESKey.SetValue(valueName, showwarning_config);
+                }
             }
             catch (Exception ex)
             {

@@ -27,26 +27,30 @@ namespace dalnenix.lc.utils
         /// </summary>
         public void EnableBalloon(BalloonReason reason, bool force)
         {
-            // With force, a reason that was already handled becomes pending again, so its notice
-            // shows once more.
-            if (force)
+            // The lookup and the insert are one step, so two threads can't both insert a reason.
+            lock (this.syncLock)
             {
-                if (this.FindReason(reason))
+                // With force, a reason that was already handled becomes pending again, so its
+                // notice shows once more.
+                if (force)
                 {
-                    this.UpdateReason(reason, false);
+                    if (this.FindReason(reason))
+                    {
+                        this.UpdateReason(reason, false);
+                    }
+                    else
+                    {
+                        this.InsertReason(reason);
+                    }
                 }
                 else
                 {
-                    this.InsertReason(reason);
-                }
-            }
-            else
-            {
-                // Without force, a reason that was already handled stays handled, so the same
-                // notice is not queued twice.
-                if (!this.FindReason(reason))
-                {
-                    this.InsertReason(reason);
+                    // Without force, a reason that was already handled stays handled, so the same
+                    // notice is not queued twice.
+                    if (!this.FindReason(reason))
+                    {
+                        this.InsertReason(reason);
+                    }
                 }
             }
         }

@@ -253,24 +253,28 @@ namespace dalnenix.lc.utils
                     fileWriter.Close();
                 }
 
-                StreamReader streamReader = new StreamReader(Utilities.ConfFile, Encoding.Unicode);
-                string ouputContent = streamReader.ReadToEnd();
-                streamReader.Close();
-                // keyword goes into the pattern unescaped, so keys must be plain text. ".*"
-                // consumes the "\r" and "\n*" the line break, so "Local=de-DE\r\n" is removed
+                string ouputContent;
+                using (StreamReader streamReader = new StreamReader(Utilities.ConfFile, Encoding.Unicode))
+                {
+                    ouputContent = streamReader.ReadToEnd();
+                }
+                // keyword goes into the pattern unescaped, so keys must be plain text. A line
+                // matches as the loader reads it: in any letter case, with spaces around the key.
+                // ".*" consumes the "\r" and "\n*" the line break, so "Local=de-DE\r\n" is removed
                 // whole.
-                string restrPattern = keyword + "=.*\\n*";
-                ouputContent = Regex.Replace(ouputContent, restrPattern, "");
+                string restrPattern = "^[ \\t]*" + keyword + "[ \\t]*=.*\\n*";
+                ouputContent = Regex.Replace(ouputContent, restrPattern, "", RegexOptions.IgnoreCase | RegexOptions.Multiline);
 
                 // false truncates the file, which is then rewritten from ouputContent.
-                StreamWriter streamWriter = new StreamWriter(Utilities.ConfFile, false, Encoding.Unicode);
-                streamWriter.Write(ouputContent);
+                using (StreamWriter streamWriter = new StreamWriter(Utilities.ConfFile, false, Encoding.Unicode))
+                {
+                    streamWriter.Write(ouputContent);
 
-                var content = keyword + "=" + property.Trim();
-				streamWriter.WriteLine(content);
+                    var content = keyword + "=" + property.Trim();
+                    streamWriter.WriteLine(content);
 
-                streamWriter.Flush();
-                streamWriter.Close();
+                    streamWriter.Flush();
+                }
             }
             catch (Exception e)
             {

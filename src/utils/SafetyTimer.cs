@@ -151,11 +151,14 @@ namespace dalnenix.lc.utils
 
         private static void Run(object obj)
         {
-            Thread.CurrentThread.IsBackground = false;
+            Thread.CurrentThread.IsBackground = true;
 
             TimerParam param = obj as TimerParam;
 
             TimerElement element = null;
+            long ticks;
+            // The count is read, lowered and the entry removed under one lock, so overlapping ticks
+            // and a restart of the owner's timer can't interleave with them.
             lock (singleLock)
             {
                 // A callback already queued when StopTimer removed the entry finds nothing and
@@ -164,34 +167,32 @@ namespace dalnenix.lc.utils
                 {
                     element = timers[param.param[0]];
                 }
-            }
 
-            if (element == null || !element.isRunning)
-            {
-                return;
-            }
-
-            if (element.ticks > 0)
-            {
-                element.ticks--;
-            }
-            else
-            {
-                // stop a timer
-                element.isRunning = false;
-                element.ticks = 0;
-                element.executor.Dispose();
-                lock (singleLock)
+                if (element == null || !element.isRunning)
                 {
-                    timers.Remove(param.param[0]);
+                    return;
                 }
 
-                return;
+                if (element.ticks > 0)
+                {
+                    element.ticks--;
+                }
+                else
+                {
+                    // stop a timer
+                    element.isRunning = false;
+                    element.ticks = 0;
+                    element.executor.Dispose();
+                    timers.Remove(param.param[0]);
+
+                    return;
+                }
+                ticks = element.ticks;
             }
 
             // raise an event
             TimerEventArgs e = new TimerEventArgs();
-            e.data = new object[] { element.ticks };
+            e.data = new object[] { ticks };
 
             param.callback(param.param[0], e);
 

@@ -44,6 +44,11 @@ namespace NorvaVio.Tests
             string conf = ReadConf();
             Assert.Equal("Local=de-DE", Assert.Single(conf.Split('\n'), line => line.StartsWith("Local=")).Trim());
             Assert.Contains("LogLevel=3", conf);
+
+            // An entry in other letter case or with spaces before "=", as the loader accepts it.
+            WriteConf("local = en-US");
+            ResourceExchange.SavePropertyToConf("Local", "de-DE");
+            Assert.Equal("de-DE", ResourceExchange.LoadPropertyFromConf("Local"));
         }
 
         [Fact]

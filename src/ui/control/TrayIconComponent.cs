@@ -644,7 +644,7 @@ namespace dalnenix.lc.ui.control
         public TrayIconComponent()
         {
             this.syncObj = new object();
-            // Every instance uses this same GUID. Because each request sets NIF_GUID, the shell
+            // The first instance uses this GUID. Because each request sets NIF_GUID, the shell
             // identifies the icon by this GUID rather than by hWnd and uID.
             this.guid = new Guid("1643AA6E-810F-4C25-936B-55745E5C2B13");
             this.text = "";
@@ -652,6 +652,12 @@ namespace dalnenix.lc.ui.control
             this.balloonTitle = "";
             // Each instance gets the next uID, starting at 1.
             this.id = ++nextId;
+            // A later instance puts its uID in the GUID's last group, so no two instances address
+            // the same shell icon.
+            if (this.id > 1)
+            {
+                this.guid = new Guid(this.guid.ToString().Substring(0, 24) + this.id.ToString("X12"));
+            }
             this.isDisposed = false;
             this.eventDict = new Dictionary<MouseEvent, Delegate>();
             this.window = new NotifyIconNativeWindow(this);
@@ -686,6 +692,10 @@ namespace dalnenix.lc.ui.control
             if (disposing)
             {
                 LogManagement.Info("Release tray icon's resource.");
+                // Removes the icon from the tray, frees the GCHandle and destroys the hidden
+                // window.
+                this.UpdateIcon(false);
+                this.window.DestroyHandle();
             }
             else if ((this.window != null) && (this.window.Handle != IntPtr.Zero))
             {
@@ -729,6 +739,8 @@ namespace dalnenix.lc.ui.control
                 {
                     this.window.CreateHandle(new CreateParams());
                 }
+                // cbSize tells the shell which layout is passed, as in UpdateIcon.
+                pnid.cbSize = Marshal.SizeOf(typeof(NOTIFYICONDATA));
                 pnid.hWnd = this.window.Handle;
                 pnid.uID = this.id;
                 // Sets NIF_INFO (0x10) and NIF_GUID (0x20), so only the balloon fields change and
@@ -794,7 +806,12 @@ namespace dalnenix.lc.ui.control
         protected void RemoveHandler(TrayIconComponent.MouseEvent mouseEvent, Delegate handler)
         {
             if (eventDict.ContainsKey(mouseEvent))
+            {
                 eventDict[mouseEvent] = Delegate.Remove(eventDict[mouseEvent], handler);
+                // Removing the last handler leaves null, so the event is dropped from the dict.
+                if (eventDict[mouseEvent] == null)
+                    eventDict.Remove(mouseEvent);
+            }
         }
 
         /// <summary>
@@ -839,7 +856,7 @@ namespace dalnenix.lc.ui.control
                     data.szTip = null;
                     if (!string.IsNullOrEmpty(this.text))
                     {
-                        data.uFlags |= 20;
+                        data.uFlags |= 4;
                         data.szTip = this.text;
                     }
 
