@@ -155,10 +155,7 @@ namespace dalnenix.lc.ui.control
         protected const int WM_LBUTTONUP = 0x202;
         protected const int WM_MBUTTONDBLCLK = 0x209;
         protected const int WM_MBUTTONDOWN = 0x207;
-        /// <summary>
-        /// 520 decimal is 0x208, which matches the case for a middle button up.
-        /// </summary>
-        protected const int WM_MBUTTONUP = 520;
+        protected const int WM_MBUTTONUP = 0x208;
         protected const int WM_MOUSEMOVE = 0x200;
         protected const int WM_RBUTTONDBLCLK = 0x206;
         protected const int WM_RBUTTONDOWN = 0x204;
@@ -423,7 +420,7 @@ namespace dalnenix.lc.ui.control
                     // was.
                     if ((value != null) && (value.Length > 0x3f))
                     {
-                        throw new ArgumentOutOfRangeException("Text", (object)value, "TrayIcon_TextTooLong");
+                        throw new ArgumentOutOfRangeException("Text", value, "TrayIcon_TextTooLong");
                     }
                     this.text = value;
                     // Before the icon is added, the new text is only stored. It is picked up by
@@ -463,70 +460,70 @@ namespace dalnenix.lc.ui.control
         {
             // Keeps the low 16 bits of a non-negative lParam, which under version 4 is the event
             // code. For example, lParam 0x00010202 gives 0x0202, a left button up.
-            switch ((int)((((long)msg.LParam.ToInt64()) % 0x10000L)))
+            switch ((int)(msg.LParam.ToInt64() % 0x10000L))
             {
-                case 0x200:
+                case WM_MOUSEMOVE:
                     this.WmMouseMove(ref msg);
                     return;
 
-                case 0x201:
+                case WM_LBUTTONDOWN:
                     this.WmMouseDown(ref msg, MouseButtons.Left, 1);
                     return;
 
-                case 0x202:
+                case WM_LBUTTONUP:
                     this.WmMouseUp(ref msg, MouseButtons.Left);
                     return;
 
-                case 0x203:
+                case WM_LBUTTONDBLCLK:
                     this.WmMouseDown(ref msg, MouseButtons.Left, 2);
                     return;
 
-                case 0x204:
+                case WM_RBUTTONDOWN:
                     this.WmMouseDown(ref msg, MouseButtons.Right, 1);
                     return;
 
-                case 0x205:
+                case WM_RBUTTONUP:
                     this.WmMouseUp(ref msg, MouseButtons.Right);
                     return;
 
-                case 0x206:
+                case WM_RBUTTONDBLCLK:
                     this.WmMouseDown(ref msg, MouseButtons.Right, 2);
                     return;
 
-                case 0x207:
+                case WM_MBUTTONDOWN:
                     this.WmMouseDown(ref msg, MouseButtons.Middle, 1);
                     return;
 
-                case 0x208:
+                case WM_MBUTTONUP:
                     this.WmMouseUp(ref msg, MouseButtons.Middle);
                     return;
 
-                case 0x209:
+                case WM_MBUTTONDBLCLK:
                     this.WmMouseDown(ref msg, MouseButtons.Middle, 2);
                     return;
 
-                case 0x402:
+                case NIN_BALLOONSHOW:
                     this.OnBalloonTipShown();
                     return;
 
-                case 0x403:
+                case NIN_BALLOONHIDE:
                     this.OnBalloonTipHidden();
                     return;
 
                 // A balloon timeout raises BalloonTipClosed, the same event as an explicit hide.
-                case 0x404:
+                case NIN_BALLOONTIMEOUT:
                     this.OnBalloonTipHidden();
                     return;
 
-                case 0x405:
+                case NIN_BALLOONUSERCLICK:
                     this.OnBalloonTipClicked();
                     return;
 
-                case 0x406:
+                case NIN_POPUPOPEN:
                     this.OnPopupOpened();
                     return;
 
-                case 0x407:
+                case NIN_POPUPCLOSE:
                     this.OnPopupClosed();
                     return;
             }
@@ -646,7 +643,7 @@ namespace dalnenix.lc.ui.control
             this.syncObj = new object();
             // The first instance uses this GUID. Because each request sets NIF_GUID, the shell
             // identifies the icon by this GUID rather than by hWnd and uID.
-            this.guid = new Guid("1643AA6E-810F-4C25-936B-55745E5C2B13");
+            this.guid = new Guid(NorvaVio.App.GUID);
             this.text = "";
             this.balloonText = "";
             this.balloonTitle = "";
@@ -743,10 +740,9 @@ namespace dalnenix.lc.ui.control
                 pnid.cbSize = Marshal.SizeOf(typeof(NOTIFYICONDATA));
                 pnid.hWnd = this.window.Handle;
                 pnid.uID = this.id;
-                // Sets NIF_INFO (0x10) and NIF_GUID (0x20), so only the balloon fields change and
-                // the icon is addressed by its GUID.
-                pnid.uFlags = 0x10;
-                pnid.uFlags |= 0x20;
+                // Only the balloon fields change, and the icon is addressed by its GUID.
+                pnid.uFlags = (int)TrayIconFlags.NIF_INFO;
+                pnid.uFlags |= (int)TrayIconFlags.NIF_GUID;
                 pnid.guidItem = this.guid;
                 pnid.uTimeoutOrVersion = timeout;
                 pnid.szInfoTitle = tipTitle;
@@ -756,19 +752,19 @@ namespace dalnenix.lc.ui.control
                 switch (tipIcon)
                 {
                     case ToolTipIcon.None:
-                        pnid.dwInfoFlags = 0;
+                        pnid.dwInfoFlags = (int)TrayBalloonFlags.NIIF_NONE;
                         break;
 
                     case ToolTipIcon.Info:
-                        pnid.dwInfoFlags = 1;
+                        pnid.dwInfoFlags = (int)TrayBalloonFlags.NIIF_INFO;
                         break;
 
                     case ToolTipIcon.Warning:
-                        pnid.dwInfoFlags = 2;
+                        pnid.dwInfoFlags = (int)TrayBalloonFlags.NIIF_WARNING;
                         break;
 
                     case ToolTipIcon.Error:
-                        pnid.dwInfoFlags = 3;
+                        pnid.dwInfoFlags = (int)TrayBalloonFlags.NIIF_ERROR;
                         break;
                 }
                 Shell_NotifyIcon(TrayIconCmd.NIM_MODIFY, pnid);
@@ -833,9 +829,9 @@ namespace dalnenix.lc.ui.control
                     var data = new NOTIFYICONDATA
                     {
                         uCallbackMessage = TrayIconComponent.WM_TRAYMOUSEMESSAGE,
-                        uFlags = 1
+                        uFlags = (int)TrayIconFlags.NIF_MESSAGE
                     };
-                    data.uFlags |= 0x20;
+                    data.uFlags |= (int)TrayIconFlags.NIF_GUID;
                     data.guidItem = this.guid;
 
                     if (showIconInTray && this.window.Handle == IntPtr.Zero)
@@ -850,13 +846,13 @@ namespace dalnenix.lc.ui.control
                     data.hIcon = IntPtr.Zero;
                     if (this.icon != null)
                     {
-                        data.uFlags |= 2;
+                        data.uFlags |= (int)TrayIconFlags.NIF_ICON;
                         data.hIcon = this.icon.Handle;
                     }
                     data.szTip = null;
                     if (!string.IsNullOrEmpty(this.text))
                     {
-                        data.uFlags |= 4;
+                        data.uFlags |= (int)TrayIconFlags.NIF_TIP;
                         data.szTip = this.text;
                     }
 
