@@ -637,14 +637,14 @@ namespace dalnenix.lc.ui
 						if (DataManagement.ActivateStatus == DataManagement.eActivateStatus.Activated)
 						{
 							EventReceived eventReceived = new EventReceived(OnStartUped);
-							this.Dispatcher.BeginInvoke(System.Windows.Threading.DispatcherPriority.Normal, eventReceived, e.DateObject);
+							this.Dispatcher.BeginInvoke(System.Windows.Threading.DispatcherPriority.Normal, eventReceived, e.DataObject);
 						}
                         break;
                     }
                 case DataManagement.eActionType.VerifyLicense:
                     {
                         EventReceived eventReceived = new EventReceived(OnRefreshLicenseInfo);
-                        this.Dispatcher.BeginInvoke(System.Windows.Threading.DispatcherPriority.Normal, eventReceived, e.DateObject);
+                        this.Dispatcher.BeginInvoke(System.Windows.Threading.DispatcherPriority.Normal, eventReceived, e.DataObject);
 						// OnRefreshLicenseInfo, queued just above, resets any status other than
 						// Activating to None. ActivateStatus is therefore tested here, before that
 						// queued call runs. Testing it inside the queued call would never see
@@ -652,7 +652,7 @@ namespace dalnenix.lc.ui
 						if (DataManagement.ActivateStatus == DataManagement.eActivateStatus.Activated)
 						{
 							EventReceived eventReceived2 = new EventReceived(OnLicenseVerified);
-							this.Dispatcher.BeginInvoke(System.Windows.Threading.DispatcherPriority.Normal, eventReceived2, e.DateObject);
+							this.Dispatcher.BeginInvoke(System.Windows.Threading.DispatcherPriority.Normal, eventReceived2, e.DataObject);
 						}
                         break;
                     }
@@ -669,9 +669,9 @@ namespace dalnenix.lc.ui
 								// is then re-read by OnLicenseActivationKeyExists.
 								DataManagement.ActivateStatus = DataManagement.eActivateStatus.None;
 								EventReceived eventReceived2 = new EventReceived(OnRefreshLicenseAct);
-								this.Dispatcher.BeginInvoke(System.Windows.Threading.DispatcherPriority.Normal, eventReceived2, e.DateObject);
+								this.Dispatcher.BeginInvoke(System.Windows.Threading.DispatcherPriority.Normal, eventReceived2, e.DataObject);
 								EventReceived eventReceived = new EventReceived(OnLicenseActivationKeyExists);
-								this.Dispatcher.BeginInvoke(System.Windows.Threading.DispatcherPriority.Normal, eventReceived, e.DateObject);
+								this.Dispatcher.BeginInvoke(System.Windows.Threading.DispatcherPriority.Normal, eventReceived, e.DataObject);
 							}
 						}
                         break;
@@ -685,14 +685,14 @@ namespace dalnenix.lc.ui
                             DataManagement.ActivateStatus = DataManagement.eActivateStatus.None;
                         }
                         EventReceived eventReceived = new EventReceived(OnRefreshLicenseInfo);
-                        this.Dispatcher.BeginInvoke(System.Windows.Threading.DispatcherPriority.Normal, eventReceived, e.DateObject);
+                        this.Dispatcher.BeginInvoke(System.Windows.Threading.DispatcherPriority.Normal, eventReceived, e.DataObject);
                         break;
                     }
                 case DataManagement.eActionType.Activate:
                 case DataManagement.eActionType.Reactivate:
                     {
                         EventReceived eventReceived = new EventReceived(OnRefreshLicenseAct);
-                        this.Dispatcher.BeginInvoke(System.Windows.Threading.DispatcherPriority.Normal, eventReceived, e.DateObject);
+                        this.Dispatcher.BeginInvoke(System.Windows.Threading.DispatcherPriority.Normal, eventReceived, e.DataObject);
                         break;
                     }
                 // These actions need no update in this window.

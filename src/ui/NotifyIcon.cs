@@ -73,7 +73,7 @@ namespace dalnenix.lc.ui
                 utils.EventReceived notifyFunc = new utils.EventReceived(UpdateTrayIcon);
                 // Queued on the window's dispatcher so the icon and tooltip are changed on the UI
                 // thread, whatever thread raised the event.
-                this.Dispatcher.BeginInvoke(System.Windows.Threading.DispatcherPriority.Normal, notifyFunc, e.DateObject);
+                this.Dispatcher.BeginInvoke(System.Windows.Threading.DispatcherPriority.Normal, notifyFunc, e.DataObject);
             }
             // Starts at most one timer per window, and only while the menu is disabled; its
             // callback turns the menu back on. The span is 60,000,000 ticks of 100 ns, which is 6

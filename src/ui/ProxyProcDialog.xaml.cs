@@ -167,7 +167,7 @@ namespace dalnenix.lc.ui
 						// The refresh is queued on the dialog's dispatcher so the controls are
 						// touched on their own thread. It reads DataManagement when it runs, not
 						// when the event fired. The argument is not used.
-						this.Dispatcher.BeginInvoke(DispatcherPriority.Normal, updater, e.DateObject);
+						this.Dispatcher.BeginInvoke(DispatcherPriority.Normal, updater, e.DataObject);
 						break;
 					}
                 default:

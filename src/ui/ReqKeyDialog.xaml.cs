@@ -125,7 +125,7 @@ namespace dalnenix.lc.ui
                             DataManagement.ActivateStatus = DataManagement.eActivateStatus.Activating;
 							EventReceived invoker = new EventReceived(OnRaiseButtonOkEvent);
 							// Queued so that OK is clicked on the dialog's own thread.
-							this.Dispatcher.BeginInvoke(DispatcherPriority.Normal, invoker, e.DateObject);
+							this.Dispatcher.BeginInvoke(DispatcherPriority.Normal, invoker, e.DataObject);
 							break;
 						}
 						else if(DataManagement.ActivateStatus == DataManagement.eActivateStatus.Activated)
@@ -133,13 +133,13 @@ namespace dalnenix.lc.ui
                             DataManagement.ActivateStatus = DataManagement.eActivateStatus.None;
 						}
 						EventReceived updater = new EventReceived(OnRefreshDialog);
-						this.Dispatcher.BeginInvoke(DispatcherPriority.Normal, updater, e.DateObject);
+						this.Dispatcher.BeginInvoke(DispatcherPriority.Normal, updater, e.DataObject);
 						break;
 					}
                 case DataManagement.eActionType.ExportRequest:
 					{
 						EventReceived updater = new EventReceived(OnRefreshDialog);
-						this.Dispatcher.BeginInvoke(DispatcherPriority.Normal, updater, e.DateObject);
+						this.Dispatcher.BeginInvoke(DispatcherPriority.Normal, updater, e.DataObject);
 						break;
 					}
                 default:

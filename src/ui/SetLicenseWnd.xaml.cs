@@ -120,7 +120,7 @@ namespace dalnenix.lc.ui
                     EventReceived data = new EventReceived(OnRefreshDialog);
                     // BeginInvoke queues the refresh on this window's UI thread, whichever thread
                     // raised the event.
-                    this.Dispatcher.BeginInvoke(DispatcherPriority.Normal, data, e.DateObject);
+                    this.Dispatcher.BeginInvoke(DispatcherPriority.Normal, data, e.DataObject);
                     break;
                 default: break;
             }

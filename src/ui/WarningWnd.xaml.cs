@@ -257,7 +257,7 @@ namespace dalnenix.lc.ui
             {
                 case DataManagement.eActionType.Activate:
                     EventReceived data = new EventReceived(OnRefreshDialog);
-                    this.Dispatcher.BeginInvoke(DispatcherPriority.Normal, data, e.DateObject);
+                    this.Dispatcher.BeginInvoke(DispatcherPriority.Normal, data, e.DataObject);
                     break;
                 default: break;
             }

@@ -115,7 +115,7 @@ namespace dalnenix.lc.ui
 
                     // The event can be raised from any thread, so the refresh is queued to this
                     // window's dispatcher. Controls are then only touched on the UI thread.
-                    Dispatcher.BeginInvoke(DispatcherPriority.Normal, exec_OnRefreshDialog, e.DateObject);
+                    Dispatcher.BeginInvoke(DispatcherPriority.Normal, exec_OnRefreshDialog, e.DataObject);
 
                     break;
             }

@@ -10,11 +10,11 @@ namespace dalnenix.lc.utils
     class NotificationEventArgs : EventArgs
     {
         private LCResult result;
-        private object dateObject;
+        private object dataObject;
 
         /// <summary>
         /// Builds a new instance on every read, so a caller can set Result on it without touching
-        /// anyone else's. Result starts as LCERR_SUCCESSFUL and DateObject as null.
+        /// anyone else's. Result starts as LCERR_SUCCESSFUL and DataObject as null.
         /// </summary>
         public static NotificationEventArgs Empty
         {
@@ -22,7 +22,7 @@ namespace dalnenix.lc.utils
             {
                 NotificationEventArgs evt = new NotificationEventArgs();
                 evt.Result = LCResult.LCERR_SUCCESSFUL;
-                evt.DateObject = null;
+                evt.DataObject = null;
                 return evt;
             }
         }
@@ -40,15 +40,15 @@ namespace dalnenix.lc.utils
             }
         }
 
-        public object DateObject
+        public object DataObject
         {
             set
             {
-                this.dateObject = value;
+                this.dataObject = value;
             }
             get
             {
-                return this.dateObject;
+                return this.dataObject;
             }
         }
     }
