@@ -343,9 +343,9 @@ namespace dalnenix.lc.utils
             header.Append("- ");
         }
 
-        protected delegate int deleteOutput(string module, string message);
+        protected delegate int OutputMethod(string module, string message);
 
-        protected static int WriteLog(string message, int frameId, deleteOutput outputMethod)
+        protected static int WriteLog(string message, int frameId, OutputMethod outputMethod)
         {
             try
             {
