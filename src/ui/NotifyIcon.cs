@@ -66,9 +66,9 @@ namespace dalnenix.lc.ui
         {
             // The sender carries the action type as a boxed enum. Any other sender type throws
             // InvalidCastException here.
-            var keyid = (dalnenix.lc.utils.DataManagement.eActionType)sender;
+            var action = (dalnenix.lc.utils.DataManagement.eActionType)sender;
             // update tray icon, tooltip related to license management
-            if (keyid == dalnenix.lc.utils.DataManagement.eActionType.ViewLicenseFile)
+            if (action == dalnenix.lc.utils.DataManagement.eActionType.ViewLicenseFile)
             {
                 utils.EventReceived notifyFunc = new utils.EventReceived(UpdateTrayIcon);
                 // Queued on the window's dispatcher so the icon and tooltip are changed on the UI
@@ -97,22 +97,15 @@ namespace dalnenix.lc.ui
         public void UpdateTrayIcon(object param)
         {
             int index = 0;
-            Object[] caption = new Object[] { };
             IList<Object[]> items = new List<Object[]>();
-            try
-            {
-            }
-            finally
-            {
-                caption = new String[] { "trayicon.tooltip.title.upgrading" };
-                var item = iconList.Items.GetItemAt(index) as Image;
-                // Item 0 of iconList is statusUnknown. The same image feeds both the tray icon and
-                // the tooltip.
-                trayIcon.Icon = utils.ResourceExchange.ImageSourceToIcon(item.Source);
-                trayTooltip.IconSource = item.Source;
-                trayTooltip.CaptionUri = caption;
-                trayTooltip.DescriptionUris = items;
-            }
+            Object[] caption = new String[] { "trayicon.tooltip.title.upgrading" };
+            var item = iconList.Items.GetItemAt(index) as Image;
+            // Item 0 of iconList is statusUnknown. The same image feeds both the tray icon and the
+            // tooltip.
+            trayIcon.Icon = utils.ResourceExchange.ImageSourceToIcon(item.Source);
+            trayTooltip.IconSource = item.Source;
+            trayTooltip.CaptionUri = caption;
+            trayTooltip.DescriptionUris = items;
             UpdateBalloon();
         }
         /// <summary>
