@@ -84,7 +84,7 @@ namespace dalnenix.lc.ui
 
         private void ButtonLoginServer_Click(object sender, RoutedEventArgs e)
         {
-            this.Dispatcher.BeginInvoke(System.Windows.Threading.DispatcherPriority.Normal, new EventReceived(LoginServerasStudent), null);
+            this.Dispatcher.BeginInvoke(System.Windows.Threading.DispatcherPriority.Normal, new EventReceived(OpenLoginServer), null);
             CloseMenu();
         }
 
@@ -103,7 +103,7 @@ namespace dalnenix.lc.ui
             CloseMenu();
         }
 
-        private void LoginServerasStudent(object param)
+        private void OpenLoginServer(object param)
         {
             // Without a URL the user is told one is required, and the main window is brought up.
             if (param != null)

@@ -73,12 +73,8 @@ namespace dalnenix.lc.ui
                                 if (descriptionUris!=null)
                                 {
                                     ResetTipItems();
-                                    object[] param;
                                     foreach (var v in descriptionUris)
                                     {
-                                        String keyword = v[0] as String;
-                                        param = new object[v.Length-1];
-                                        Array.Copy(v, 1, param, 0, param.Length);
                                         AddTipItem(v);
                             }} }
 		#endregion
