@@ -159,8 +159,7 @@ namespace dalnenix.lc.ui
             ConfirmDialog accessRequestedDlg = new ConfirmDialog();
             accessRequestedDlg.Owner = this;
 			accessRequestedDlg.Reactivate = true;
-            bool? bChanged = accessRequestedDlg.ShowDialog();
-            if ((bChanged.HasValue) && (true == bChanged.GetValueOrDefault()))
+            if (accessRequestedDlg.ShowDialog() == true)
             {
                 DataManagement.License_Reactivation();
             }
@@ -174,8 +173,7 @@ namespace dalnenix.lc.ui
 				ConfirmDialog accessRequestedDlg = new ConfirmDialog();
 				accessRequestedDlg.Owner = this;
 				accessRequestedDlg.Reactivate = false;
-				bool? bChanged = accessRequestedDlg.ShowDialog();
-				if ((bChanged.HasValue) && (true == bChanged.GetValueOrDefault()))
+				if (accessRequestedDlg.ShowDialog() == true)
 				{
 					// Re-verifies after the confirmation, so the information tab shows the current
 					// state.
@@ -191,7 +189,7 @@ namespace dalnenix.lc.ui
 			{
 				ProxyProcDialog proxyConfigDlg = new ProxyProcDialog();
 				proxyConfigDlg.Owner = this;
-				bool? bChanged = proxyConfigDlg.ShowDialog();
+				proxyConfigDlg.ShowDialog();
 			}
         }
 
@@ -211,7 +209,7 @@ namespace dalnenix.lc.ui
 					resRequestedDlg.Owner = this;
 					resRequestedDlg.DialogType = ImportResDialog.eDialogType.BackupLicenseDlg;
 					resRequestedDlg.DstFilePath = saveFileDialog.FileName;
-					bool? bChanged = resRequestedDlg.ShowDialog();
+					resRequestedDlg.ShowDialog();
 				}
 			}
         }
@@ -231,8 +229,7 @@ namespace dalnenix.lc.ui
 					resRequestedDlg.Owner = this;
 					resRequestedDlg.DialogType = ImportResDialog.eDialogType.RestoreLicenseDlg;
 					resRequestedDlg.DstFilePath = openFileDialog.FileName;
-					bool? bChanged = resRequestedDlg.ShowDialog();
-					if ((bChanged.HasValue) && (true == bChanged.GetValueOrDefault()))
+					if (resRequestedDlg.ShowDialog() == true)
 					{
 						// After a successful restore the file is re-read locally, without online
 						// verification.
@@ -306,8 +303,7 @@ namespace dalnenix.lc.ui
 				resRequestedDlg.Owner = this;
 				resRequestedDlg.DialogType = ImportResDialog.eDialogType.ImportResponseDlg;
 				resRequestedDlg.DstFilePath = openFileDialog.FileName;
-				bool? bChanged = resRequestedDlg.ShowDialog();
-				if ((bChanged.HasValue) && (true == bChanged.GetValueOrDefault()))
+				if (resRequestedDlg.ShowDialog() == true)
 				{
 					DataManagement.License_Verify();
 					SwitchTab(TabIndex.LicenseInformation);
@@ -375,8 +371,7 @@ namespace dalnenix.lc.ui
 			{
 				ReqKeyDialog verifyKeyDlg = new ReqKeyDialog();
 				verifyKeyDlg.Owner = this;
-				bool? bVerify = verifyKeyDlg.ShowDialog();
-				if ((bVerify.HasValue) && (true == bVerify.GetValueOrDefault()))
+				if (verifyKeyDlg.ShowDialog() == true)
 				{
 					String activationKey = verifyKeyDlg.ActivationKey;
 
@@ -392,7 +387,7 @@ namespace dalnenix.lc.ui
 						// chosen path.
 						ReqKeyDialog verifyResKeyDlg = new ReqKeyDialog(activationKey, saveFileDialog.FileName);
 						verifyResKeyDlg.Owner = this;
-						bool? bRes = verifyResKeyDlg.ShowDialog();
+						verifyResKeyDlg.ShowDialog();
 					}
 				}
 			}
