@@ -513,7 +513,7 @@ namespace dalnenix.lc.utils
                 }
             }
             Thread t = new Thread(OnLicenseManagement);
-            t.Start((object)eActionType.ViewLicenseFile);
+            t.Start(eActionType.ViewLicenseFile);
         }
 
         public static void License_ImportFile(string filename)
@@ -826,12 +826,12 @@ namespace dalnenix.lc.utils
                                 for (int i = 0; i < count; i++)
                                 {
                                     FeatureAttributes item = new FeatureAttributes();
-                                    int arraysize = Marshal.SizeOf(item);
+                                    int entrySize = Marshal.SizeOf(item);
                                     // Entry i starts i entry sizes past the base pointer. With a
                                     // marshalled size of 40, entry 3 is at offset 120. This only
                                     // works while the managed layout of FeatureAttributes matches
                                     // the native one.
-                                    item = (FeatureAttributes)Marshal.PtrToStructure(attr[0] + (arraysize * i), typeof(FeatureAttributes));
+                                    item = (FeatureAttributes)Marshal.PtrToStructure(attr[0] + (entrySize * i), typeof(FeatureAttributes));
 
                                     DataManagement.FeatureList.Add(item);
                                 }

@@ -88,10 +88,9 @@ namespace dalnenix.lc.utils
                 TimerParam param = new TimerParam();
                 param.callback = callback;
                 param.param = new object[] { owner };
-                Window window;
-                if (owner as Window != null)
+                Window window = owner as Window;
+                if (window != null)
                 {
-                    window = owner as Window;
                     // Subscribed after the duplicate check, so a window gets one handler per
                     // timer. Timers are started from worker threads too, so the window's own thread
                     // subscribes.
