@@ -213,7 +213,7 @@ namespace dalnenix.lc.ui
             // This overrides the validity flag. OK is disabled only when a key is needed and the
             // box is empty, so a non-empty invalid key can enable it, and ButtonOk_Click checks
             // the key again.
-            buttonOk.IsEnabled = (((DataManagement.LicenseKeyStatus != DataManagement.eLicenseKeyStatus.Without)) && (activationKeyControl.getActivationKey().Length <= 0)) ? false : true;
+            buttonOk.IsEnabled = !((DataManagement.LicenseKeyStatus != DataManagement.eLicenseKeyStatus.Without) && (activationKeyControl.getActivationKey().Length <= 0));
         }
         #endregion
     }

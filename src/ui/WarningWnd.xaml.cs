@@ -324,12 +324,12 @@ namespace dalnenix.lc.ui
             // button's visibility.
             buttonActivate.Visibility =
                 ((DataManagement.ActivateStatus == DataManagement.eActivateStatus.None) &&
-                 (isAdmin != false)) ?
+                 isAdmin) ?
                 System.Windows.Visibility.Visible : System.Windows.Visibility.Hidden;
             activationKeyControl.Visibility = buttonActivate.Visibility;
             buttonCancel1.Visibility =
                 ((DataManagement.ActivateStatus == DataManagement.eActivateStatus.None) &&
-                 (isAdmin != false)) ?
+                 isAdmin) ?
                 System.Windows.Visibility.Visible : System.Windows.Visibility.Hidden;
             // On a no-internet result, Retry and Cancel take the place of OK.
             ButtonOk.Visibility =
@@ -347,17 +347,16 @@ namespace dalnenix.lc.ui
             // For non-admins this is the only way out of the input grid.
             buttonOk1.Visibility = (isAdmin == false) ?
                 System.Windows.Visibility.Visible : System.Windows.Visibility.Hidden;
-            textBlockAdvanced.Visibility = (isAdmin != false) ?
+            textBlockAdvanced.Visibility = isAdmin ?
                 System.Windows.Visibility.Visible : System.Windows.Visibility.Hidden;
-            imageAdvanced.Visibility = (isAdmin != false) ?
+            imageAdvanced.Visibility = isAdmin ?
                 System.Windows.Visibility.Visible : System.Windows.Visibility.Hidden;
 
             // Only checks that a key was entered. ButtonActivate_Click validates it before
             // activating.
-            buttonActivate.IsEnabled = ((DataManagement.LicenseKeyStatus ==
+            buttonActivate.IsEnabled = (DataManagement.LicenseKeyStatus ==
                 DataManagement.eLicenseKeyStatus.Without) ||
-                (activationKeyControl.getActivationKey().Length > 0)) ?
-                true : false;
+                (activationKeyControl.getActivationKey().Length > 0);
         }
 	}
 }
