@@ -76,11 +76,10 @@ namespace dalnenix.lc.ui
                 this.Dispatcher.BeginInvoke(System.Windows.Threading.DispatcherPriority.Normal, notifyFunc, e.DataObject);
             }
             // Starts at most one timer per window, and only while the menu is disabled; its
-            // callback turns the menu back on. The span is 60,000,000 ticks of 100 ns, which is 6
-            // seconds.
+            // callback turns the menu back on after 6 seconds.
             if (!trayIcon.MenuEnabled && !dalnenix.lc.utils.SafetyTimer.IsRunning(this))
             {
-				dalnenix.lc.utils.SafetyTimer.StartTimer(new dalnenix.lc.utils.SafetyTimer.EventCallback(Status_Updated), 1, new TimeSpan(60000000L), this);
+				dalnenix.lc.utils.SafetyTimer.StartTimer(new dalnenix.lc.utils.SafetyTimer.EventCallback(Status_Updated), 1, new TimeSpan(6 * dalnenix.lc.utils.SafetyTimer.UNIT_SECOND), this);
             }
         }
         private void Status_Updated(object sender, utils.SafetyTimer.TimerEventArgs e)
