@@ -57,9 +57,9 @@ namespace dalnenix.lc.utils
 
         public bool getDisableDeactivate()
         {
-            bool CombineKey = Convert.ToBoolean(Registry.GetValue("HKEY_LOCAL_MACHINE\\SOFTWARE\\Intel\\IES\\", "{D2583C3F-CD98-4430-A357-C3D2FC5AFB0E}", 0));
+            bool DisableDeactivate = Convert.ToBoolean(Registry.GetValue("HKEY_LOCAL_MACHINE\\SOFTWARE\\Intel\\IES\\", "{D2583C3F-CD98-4430-A357-C3D2FC5AFB0E}", 0));
 
-            return CombineKey;
+            return DisableDeactivate;
         }
 
         private class Nested
